@@ -11,7 +11,6 @@ namespace TwitterWebPart.TwitterWebPart
     using System.Web.UI.WebControls;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
-    using Microsoft.SharePoint.WebControls;
     using Twitterizer;
     using System.Data.SqlClient;
 
