@@ -26,9 +26,9 @@ namespace TwitterWebPart
                     {
                         SPList oList = oSPW.GetList(oSPW.Url + "/Lists/TwitterWebPartList/");
                         SPQuery query = new SPQuery();
-                        // The user ID is compared as text against the User_Id field; only the
+                        // The user ID is compared as text against the UserId field; only the
                         // first match is returned, and null on no match or any error.
-                        query.Query = string.Format("<Where><Eq><FieldRef Name='User_Id'/><Value Type='Text'>{0}</Value></Eq></Where>", _curUsrId);
+                        query.Query = string.Format("<Where><Eq><FieldRef Name='UserId'/><Value Type='Text'>{0}</Value></Eq></Where>", _curUsrId);
                         SPListItemCollection items = oList.GetItems(query);
                         // The returned item belongs to a web disposed by the using block, so only
                         // its loaded field values should be read afterwards.
