@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 data=$(realpath "${1:-stubs/TwitterServer/sample.json}")
 site=$PWD/host/site
 run=$(mktemp -d)
-for project in src stubs/TwitterServer; do dotnet build "$project" -nologo -v q > "$run/build.log"; done
+for project in src stubs/TwitterServer; do dotnet build "$project" -nologo -v q >&2; done
 mkdir -p "$site/bin" "$site/_CONTROLTEMPLATES/TwitterWebPart/TwitterWebPart" "$site/_layouts/images/TwitterWebPart"
 cp src/bin/Debug/net48/*.dll "$site/bin/"
 cp src/TwitterWebPart/TwitterWebPartUserControl.ascx "$site/_CONTROLTEMPLATES/TwitterWebPart/TwitterWebPart/"

@@ -10,7 +10,7 @@
         {
             WebPart part = new TwitterWebPart.TwitterWebPart.TwitterWebPart();
             Controls.Add(part);
-            part.FindControl("none");
+            part.FindControl("none"); // makes the part create its children
             foreach (Control control in ((Control)part).Controls.Cast<Control>().ToList())
             {
                 Controls.Add(control);
