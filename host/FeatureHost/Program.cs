@@ -10,6 +10,8 @@ class Program
     {
         var webapp = new SPWebApplication();
         webapp.WebConfigModifications.Add(new SPWebConfigModification("mode", "configuration/system.web/customErrors") { Value = "Off", Owner = "OtherSolution" });
+        webapp.Update();
+        SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         var properties = new SPFeatureReceiverProperties { Feature = new SPFeature { Parent = webapp } };
         var receiver = new Web_Config_ModificationEventReceiver();
         receiver.FeatureActivated(properties);
@@ -20,8 +22,8 @@ class Program
 
     static void Print(string title, SPWebApplication webapp)
     {
-        Console.WriteLine(title + ":");
-        foreach (SPWebConfigModification modification in webapp.WebConfigModifications)
+        Console.WriteLine(title + ", web.config holds:");
+        foreach (SPWebConfigModification modification in webapp.AppliedWebConfigModifications)
         {
             Console.WriteLine($"  {modification.Name} at {modification.Path} = {modification.Value} (owner {modification.Owner})");
         }

@@ -222,13 +222,14 @@ namespace TwitterWebPart.TwitterWebPart
                                         qscoll.Remove("oauth_verifier");
                                         string url = HttpContext.Current.Request.Path + "?" + qscoll;
                                         // Response.Redirect ends the response by throwing, which
-                                        // the surrounding catch swallows; AllowUnsafeUpdates is
+                                        // the surrounding catches pass on; AllowUnsafeUpdates is
                                         // not reset on that path.
                                         Response.Redirect(url);
                                     }
                                 }
                                 catch
                                 {
+                                    throw;
                                 }
                             }
 
@@ -237,6 +238,8 @@ namespace TwitterWebPart.TwitterWebPart
                     }
                     catch
                     {
+                        string script = "<script type=\"text/javascript\">alert('Unable to log out. Please try later.');</script>";
+                        this.Page.ClientScript.RegisterClientScriptBlock(GetType(), "alert", script);
                     }
                 }
             }

@@ -173,10 +173,22 @@ namespace Microsoft.SharePoint.Administration
 {
     public class SPWebApplication
     {
+        internal static readonly List<SPWebApplication> Updated = new List<SPWebApplication>();
+
+        internal List<SPWebConfigModification> Persisted = new List<SPWebConfigModification>();
+
         public Collection<SPWebConfigModification> WebConfigModifications { get; } = new Collection<SPWebConfigModification>();
+
+        // What web.config holds: the modifications persisted by Update when ApplyWebConfigModifications last ran.
+        public List<SPWebConfigModification> AppliedWebConfigModifications { get; internal set; } = new List<SPWebConfigModification>();
 
         public void Update()
         {
+            Persisted = new List<SPWebConfigModification>(WebConfigModifications);
+            if (!Updated.Contains(this))
+            {
+                Updated.Add(this);
+            }
         }
     }
 
@@ -222,6 +234,10 @@ namespace Microsoft.SharePoint.Administration
     {
         public void ApplyWebConfigModifications()
         {
+            foreach (SPWebApplication webapp in SPWebApplication.Updated)
+            {
+                webapp.AppliedWebConfigModifications = new List<SPWebConfigModification>(webapp.Persisted);
+            }
         }
     }
 }

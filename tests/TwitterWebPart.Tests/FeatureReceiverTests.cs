@@ -17,6 +17,7 @@ public class FeatureReceiverTests
         SPWebConfigModification modification = Assert.Single(_webapp.WebConfigModifications);
         Assert.Equal(("level", "configuration/system.web/trust", "Full", "TwitterWebPart"), (modification.Name, modification.Path, modification.Value, modification.Owner));
         Assert.Equal(SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute, modification.Type);
+        Assert.Same(modification, Assert.Single(_webapp.AppliedWebConfigModifications));
     }
 
     [Fact]
@@ -27,5 +28,6 @@ public class FeatureReceiverTests
         _receiver.FeatureActivated(Properties);
         _receiver.FeatureDeactivating(Properties);
         Assert.Same(other, Assert.Single(_webapp.WebConfigModifications));
+        Assert.Same(other, Assert.Single(_webapp.AppliedWebConfigModifications));
     }
 }

@@ -14,7 +14,7 @@ namespace TwitterWebPart.Features.Web_Config_Modification
             try
             {
                 // The feature is expected to be scoped to the web application; otherwise webapp is
-                // null and the swallowed exception means nothing changes.
+                // null and the rethrown exception makes the activation fail.
                 SPWebApplication webapp = properties.Feature.Parent as SPWebApplication;
                 // EnsureAttribute sets the level attribute on the existing trust element to Full,
                 // and Owner tags it so deactivation can find and remove it.
@@ -24,13 +24,14 @@ namespace TwitterWebPart.Features.Web_Config_Modification
                 modification.Sequence = 1;
                 modification.Type = SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute;
                 webapp.WebConfigModifications.Add(modification);
-                // Applying the modifications writes them to web.config on the farm's servers;
-                // Update then persists the modification list itself.
-                SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+                // Update persists the modification list; applying the modifications then writes
+                // them to web.config on the farm's servers.
                 webapp.Update();
+                SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
             }
             catch
             {
+                throw;
             }
         }
 
@@ -71,16 +72,18 @@ namespace TwitterWebPart.Features.Web_Config_Modification
                     }
                     catch
                     {
+                        throw;
                     }
 
-                    // Reapplying after removal drops the owned trust setting from web.config; it
-                    // runs only when something was removed.
-                    SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
+                    // Reapplying after the removal is persisted drops the owned trust setting from
+                    // web.config; it runs only when something was removed.
                     webapp.Update();
+                    SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
                 }
             }
             catch
             {
+                throw;
             }
         }
     }
