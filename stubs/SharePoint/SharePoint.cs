@@ -173,7 +173,7 @@ namespace Microsoft.SharePoint.Administration
 {
     public class SPWebApplication
     {
-        internal static readonly List<SPWebApplication> Updated = new List<SPWebApplication>();
+        internal static readonly HashSet<SPWebApplication> Updated = new HashSet<SPWebApplication>();
 
         internal List<SPWebConfigModification> Persisted = new List<SPWebConfigModification>();
 
@@ -185,10 +185,7 @@ namespace Microsoft.SharePoint.Administration
         public void Update()
         {
             Persisted = new List<SPWebConfigModification>(WebConfigModifications);
-            if (!Updated.Contains(this))
-            {
-                Updated.Add(this);
-            }
+            Updated.Add(this);
         }
     }
 
