@@ -100,7 +100,7 @@ namespace TwitterWebPart.TwitterWebPart
             // button handlers, which rebuild the markup themselves.
             if (!IsPostBack)
             {
-                bool count = false;
+                bool noStoredToken = false;
                 // The sign-in table is the default view and is hidden only once a stored or
                 // freshly obtained token lets both timelines render.
                 tblLogin.Visible = true;
@@ -125,8 +125,8 @@ namespace TwitterWebPart.TwitterWebPart
                                 accessToken.AccessTokenSecret = item["AccessTokenSecrete"].ToString();
                                 accessToken.ConsumerKey = _consumerKey;
                                 accessToken.ConsumerSecret = _consumerSecret;
-                                PopulatedataForHomeTimeline(accessToken);
-                                PopulataDataForMyTimeline(accessToken);
+                                PopulateDataForHomeTimeline(accessToken);
+                                PopulateDataForMyTimeline(accessToken);
                                 tblWebPart.Visible = true;
                             }
                             else
@@ -134,8 +134,8 @@ namespace TwitterWebPart.TwitterWebPart
                                 // No stored token means this request may be the return from the
                                 // authorization redirect, so the query-string token and verifier
                                 // are exchanged for an access token.
-                                count = true;
-                                CallSaveUserToken(oWeb, count, accessToken);
+                                noStoredToken = true;
+                                CallSaveUserToken(oWeb, noStoredToken, accessToken);
                             }
                         }
                     }
@@ -248,7 +248,7 @@ namespace TwitterWebPart.TwitterWebPart
             }
         }
 
-        private void CallSaveUserToken(SPWeb oWeb, bool count, OAuthTokens accessToken)
+        private void CallSaveUserToken(SPWeb oWeb, bool noStoredToken, OAuthTokens accessToken)
         {
             bool isSaved;
             string script;
@@ -268,7 +268,7 @@ namespace TwitterWebPart.TwitterWebPart
 
                 // Callers pass true only when no stored token exists, so a token is saved only for
                 // users without one.
-                if (count)
+                if (noStoredToken)
                 {
                     if (oAuth.Token != null && oAuth.TokenSecret != null)
                     {
@@ -280,8 +280,8 @@ namespace TwitterWebPart.TwitterWebPart
                             accessToken.ConsumerKey = _consumerKey;
                             accessToken.ConsumerSecret = _consumerSecret;
                             tblLogin.Visible = false;
-                            PopulatedataForHomeTimeline(accessToken);
-                            PopulataDataForMyTimeline(accessToken);
+                            PopulateDataForHomeTimeline(accessToken);
+                            PopulateDataForMyTimeline(accessToken);
                         }
                         else
                         {
@@ -296,14 +296,14 @@ namespace TwitterWebPart.TwitterWebPart
         /// <summary>
         /// Populates the tweets and dates of user's's timeline of Home.
         /// </summary>
-        private void PopulatedataForHomeTimeline(OAuthTokens accessToken)
+        private void PopulateDataForHomeTimeline(OAuthTokens accessToken)
         {
             try
             {
                 tblLogin.Visible = false;
                 tblWebPart.Visible = true;
                 // The home tab writes the opening tab markup and leaves tabs-1 open;
-                // PopulataDataForMyTimeline must run right after to close it and assign the HTML.
+                // PopulateDataForMyTimeline must run right after to close it and assign the HTML.
                 _sbMain.Append(" <div style='width: auto'>" +
                          "<div id='tabs' >" +
                          "<ul>" +
@@ -342,24 +342,24 @@ namespace TwitterWebPart.TwitterWebPart
         /// <summary>
         /// Populates the tweets and dates of user's's timeline.
         /// </summary>
-        private void PopulataDataForMyTimeline(OAuthTokens accessToken)
+        private void PopulateDataForMyTimeline(OAuthTokens accessToken)
         {
             bool isFirstTime = true;
             try
             {
                 // Closes the tabs-1 div opened by the home timeline before starting tabs-2.
                 _sbMain.Append("</div><div id='tabs-2' style='height: auto;overflow: auto;width: auto'>");
-                TwitterResponse<TwitterStatusCollection> homeTimeline = TwitterTimeline.UserTimeline(accessToken);
-                if (homeTimeline.Result == RequestResult.Success)
+                TwitterResponse<TwitterStatusCollection> userTimeline = TwitterTimeline.UserTimeline(accessToken);
+                if (userTimeline.Result == RequestResult.Success)
                 {
-                    foreach (var status in homeTimeline.ResponseObject)
+                    foreach (var status in userTimeline.ResponseObject)
                     {
                         // The display name comes from the first own post, so a user with no posts
                         // keeps an empty name.
                         if (isFirstTime)
                         {
                             /*this executes only for the first tweet*/
-                            divUserName.InnerText = status.User.Name.ToString();
+                            divUserName.InnerText = status.User.Name;
                             isFirstTime = false;
                         }
 
@@ -395,7 +395,7 @@ namespace TwitterWebPart.TwitterWebPart
         /// <param name="accessTokenSecret">AccessToken secret of the logged in user</param>
         private bool SaveUserToken(string accessToken, string accessTokenSecret)
         {
-            bool sucess = true;
+            bool success = true;
             SPList oList = null;
             SPListItem newItem = null;
 
@@ -428,10 +428,10 @@ namespace TwitterWebPart.TwitterWebPart
             }
             catch
             {
-                sucess = false;
+                success = false;
             }
 
-            return sucess;
+            return success;
         }
 
         /// <summary>
@@ -473,8 +473,8 @@ namespace TwitterWebPart.TwitterWebPart
                             accessToken.AccessTokenSecret = item["AccessTokenSecrete"].ToString();
                             accessToken.ConsumerKey = _consumerKey;
                             accessToken.ConsumerSecret = _consumerSecret;
-                            PopulatedataForHomeTimeline(accessToken);
-                            PopulataDataForMyTimeline(accessToken);
+                            PopulateDataForHomeTimeline(accessToken);
+                            PopulateDataForMyTimeline(accessToken);
                         }  
                     }
                 }
