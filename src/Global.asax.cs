@@ -13,7 +13,7 @@ namespace TwitterWebPart
         /// Gets the accesstoken of a user.
         /// </summary>
         /// <returns>list item</returns>
-        public static SPListItem GetUserByUserID(string _curUsrId)
+        public static SPListItem GetUserByUserID(string userId)
         {
             try
             {
@@ -24,11 +24,11 @@ namespace TwitterWebPart
                 {
                     using (oSPW = oSPS.RootWeb)
                     {
-                        SPList oList = oSPW.GetList(oSPW.Url + "/Lists/TwitterWebPartList/");
+                        SPList oList = oSPW.GetList(oSPW.Url + Constants._twitterWebpartList);
                         SPQuery query = new SPQuery();
                         // The user ID is compared as text against the UserId field; only the
                         // first match is returned, and null on no match or any error.
-                        query.Query = string.Format("<Where><Eq><FieldRef Name='UserId'/><Value Type='Text'>{0}</Value></Eq></Where>", _curUsrId);
+                        query.Query = string.Format("<Where><Eq><FieldRef Name='UserId'/><Value Type='Text'>{0}</Value></Eq></Where>", userId);
                         SPListItemCollection items = oList.GetItems(query);
                         // The returned item belongs to a web disposed by the using block, so only
                         // its loaded field values should be read afterwards.
