@@ -209,27 +209,20 @@ namespace TwitterWebPart.TwitterWebPart
                             // request.
                             for (int itemIndex = 0; itemIndex < listItemCollection.Count; itemIndex++)
                             {
-                                try
+                                SPListItem item = listItemCollection[itemIndex];
+                                if (item["UserId"].ToString() == _curUsrId)
                                 {
-                                    SPListItem item = listItemCollection[itemIndex];
-                                    if (item["UserId"].ToString() == _curUsrId)
-                                    {
-                                        item.Delete();
-                                        // The OAuth parameters are stripped before redirecting so
-                                        // the reloaded page is not treated as a fresh callback.
-                                        NameValueCollection qscoll = HttpUtility.ParseQueryString(HttpContext.Current.Request.QueryString.ToString());
-                                        qscoll.Remove("oauth_token");
-                                        qscoll.Remove("oauth_verifier");
-                                        string url = HttpContext.Current.Request.Path + "?" + qscoll;
-                                        // Response.Redirect ends the response by throwing, which
-                                        // the surrounding catches pass on; AllowUnsafeUpdates is
-                                        // not reset on that path.
-                                        Response.Redirect(url);
-                                    }
-                                }
-                                catch
-                                {
-                                    throw;
+                                    item.Delete();
+                                    // The OAuth parameters are stripped before redirecting so
+                                    // the reloaded page is not treated as a fresh callback.
+                                    NameValueCollection qscoll = HttpUtility.ParseQueryString(HttpContext.Current.Request.QueryString.ToString());
+                                    qscoll.Remove("oauth_token");
+                                    qscoll.Remove("oauth_verifier");
+                                    string url = HttpContext.Current.Request.Path + "?" + qscoll;
+                                    // Response.Redirect ends the response by throwing, which
+                                    // the surrounding catches pass on; AllowUnsafeUpdates is
+                                    // not reset on that path.
+                                    Response.Redirect(url);
                                 }
                             }
 

@@ -11,79 +11,58 @@ namespace TwitterWebPart.Features.Web_Config_Modification
     {
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
-            try
-            {
-                // The feature is expected to be scoped to the web application; otherwise webapp is
-                // null and the rethrown exception makes the activation fail.
-                SPWebApplication webapp = properties.Feature.Parent as SPWebApplication;
-                // EnsureAttribute sets the level attribute on the existing trust element to Full,
-                // and Owner tags it so deactivation can find and remove it.
-                SPWebConfigModification modification = new SPWebConfigModification("level", "configuration/system.web/trust");
-                modification.Value = "Full";
-                modification.Owner = "TwitterWebPart";
-                modification.Sequence = 1;
-                modification.Type = SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute;
-                webapp.WebConfigModifications.Add(modification);
-                // Update persists the modification list; applying the modifications then writes
-                // them to web.config on the farm's servers.
-                webapp.Update();
-                SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
-            }
-            catch
-            {
-                throw;
-            }
+            // The feature is expected to be scoped to the web application; otherwise webapp is
+            // null and the exception makes the activation fail.
+            SPWebApplication webapp = properties.Feature.Parent as SPWebApplication;
+            // EnsureAttribute sets the level attribute on the existing trust element to Full,
+            // and Owner tags it so deactivation can find and remove it.
+            SPWebConfigModification modification = new SPWebConfigModification("level", "configuration/system.web/trust");
+            modification.Value = "Full";
+            modification.Owner = "TwitterWebPart";
+            modification.Sequence = 1;
+            modification.Type = SPWebConfigModification.SPWebConfigModificationType.EnsureAttribute;
+            webapp.WebConfigModifications.Add(modification);
+            // Update persists the modification list; applying the modifications then writes
+            // them to web.config on the farm's servers.
+            webapp.Update();
+            SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            try
+            SPWebApplication webapp = properties.Feature.Parent as SPWebApplication;
+            var webConfModifications = webapp.WebConfigModifications;
+            // Matches are gathered first and removed afterwards, since removing while indexing
+            // would skip entries.
+            Collection<SPWebConfigModification> toRemove = new Collection<SPWebConfigModification>();
+            int count = webConfModifications.Count;
+            for (int i = 0; i < count; i++)
             {
-                SPWebApplication webapp = properties.Feature.Parent as SPWebApplication;
-                var webConfModifications = webapp.WebConfigModifications;
-                // Matches are gathered first and removed afterwards, since removing while indexing
-                // would skip entries.
-                Collection<SPWebConfigModification> toRemove = new Collection<SPWebConfigModification>();
-                int count = webConfModifications.Count;
-                for (int i = 0; i < count; i++)
+                try
                 {
-                    try
+                    SPWebConfigModification originalModification = webConfModifications[i];
+                    if (originalModification.Owner == "TwitterWebPart")
                     {
-                        SPWebConfigModification originalModification = webConfModifications[i];
-                        if (originalModification.Owner == "TwitterWebPart")
-                        {
-                            toRemove.Add(originalModification);
-                        }
-                    }
-                    catch
-                    {
+                        toRemove.Add(originalModification);
                     }
                 }
-
-                if (toRemove.Count > 0)
+                catch
                 {
-                    try
-                    {
-                        foreach (SPWebConfigModification mod in toRemove)
-                        {
-                            //we now have our original modification
-                            webapp.WebConfigModifications.Remove(mod);
-                        }
-                    }
-                    catch
-                    {
-                        throw;
-                    }
-
-                    // Reapplying after the removal is persisted drops the owned trust setting from
-                    // web.config; it runs only when something was removed.
-                    webapp.Update();
-                    SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
                 }
             }
-            catch
+
+            if (toRemove.Count > 0)
             {
-                throw;
+                foreach (SPWebConfigModification mod in toRemove)
+                {
+                    //we now have our original modification
+                    webapp.WebConfigModifications.Remove(mod);
+                }
+
+                // Reapplying after the removal is persisted drops the owned trust setting from
+                // web.config; it runs only when something was removed.
+                webapp.Update();
+                SPFarm.Local.Services.GetValue<SPWebService>().ApplyWebConfigModifications();
             }
         }
     }
