@@ -50,7 +50,7 @@ namespace TwitterWebPart.TwitterWebPart
         protected global::System.Web.UI.WebControls.Image imgTwitter;
 
         /// <summary>
-        /// Represnts the div control to show the user name.
+        /// Represents the div control to show the user name.
         /// </summary>
         protected global::System.Web.UI.HtmlControls.HtmlGenericControl divUserName;
 
@@ -287,7 +287,7 @@ namespace TwitterWebPart.TwitterWebPart
         }
 
         /// <summary>
-        /// Populates the tweets and dates of user's's timeline of Home.
+        /// Populates the tweets and dates of user's timeline of Home.
         /// </summary>
         private void PopulateDataForHomeTimeline(OAuthTokens accessToken)
         {
@@ -333,7 +333,7 @@ namespace TwitterWebPart.TwitterWebPart
         }
 
         /// <summary>
-        /// Populates the tweets and dates of user's's timeline.
+        /// Populates the tweets and dates of user's timeline.
         /// </summary>
         private void PopulateDataForMyTimeline(OAuthTokens accessToken)
         {
